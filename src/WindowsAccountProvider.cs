@@ -128,7 +128,7 @@ namespace Nordetra.Identity.Synchronization
                     groupPrincipal.SamAccountName = "*";
                     using (PrincipalSearcher searcher = new PrincipalSearcher(groupPrincipal))
                     {
-                        IEnumerable<Principal> principals = searcher.FindAll();
+                        using PrincipalSearchResult<Principal> principals = searcher.FindAll();
                         foreach (Principal p in principals)
                         {
                             //groups, not roles (roles are security groups)
@@ -181,7 +181,7 @@ namespace Nordetra.Identity.Synchronization
                 {
                     if (bank2008UserPrincipal != null)
                     {
-                        PrincipalSearchResult<Principal> groups = bank2008UserPrincipal.GetAuthorizationGroups();
+                        using PrincipalSearchResult<Principal> groups = bank2008UserPrincipal.GetAuthorizationGroups();
                         foreach (Principal groupPrincipal in groups)
                         {
                             try
@@ -408,7 +408,7 @@ namespace Nordetra.Identity.Synchronization
                     userPrincipal.SamAccountName = "*";
                     using (PrincipalSearcher searcher = new PrincipalSearcher(userPrincipal))
                     {
-                        IEnumerable<Principal> principals = searcher.FindAll();
+                        using PrincipalSearchResult<Principal> principals = searcher.FindAll();
                         foreach (Principal p in principals)
                         {
                             userInfoList.Add(GetUserInfo((UserPrincipal)p));

@@ -153,12 +153,12 @@ namespace Nordetra.Identity.Synchronization
 
             // RootDSE supplies the configuration naming context under which the Partitions
             // container lives.
-            DirectoryEntry rootDSE = new System.DirectoryServices.DirectoryEntry("LDAP" + "://" + domain.Name + "/RootDSE", username, password);
-            DirectoryEntry partitions = new System.DirectoryServices.DirectoryEntry("LDAP" + "://" + domain.Name +
+            using DirectoryEntry rootDSE = new System.DirectoryServices.DirectoryEntry("LDAP" + "://" + domain.Name + "/RootDSE", username, password);
+            using DirectoryEntry partitions = new System.DirectoryServices.DirectoryEntry("LDAP" + "://" + domain.Name +
                 "/cn=Partitions," + rootDSE.Properties["configurationNamingContext"].Value, username, password);
 
-            DirectoryEntry dnsDomain = domain.GetDirectoryEntry();
-            DirectorySearcher searcher = new DirectorySearcher(partitions)
+            using DirectoryEntry dnsDomain = domain.GetDirectoryEntry();
+            using DirectorySearcher searcher = new DirectorySearcher(partitions)
             {
 
                 Filter = "(&(objectCategory=crossRef)(ncName=" + dnsDomain.Path.Replace("LDAP://", String.Empty).Replace(domain.Name + "/", String.Empty) + "))",
@@ -166,7 +166,7 @@ namespace Nordetra.Identity.Synchronization
             };
             searcher.PropertiesToLoad.Add("nETBIOSName");
 
-            SearchResultCollection results = searcher.FindAll();
+            using SearchResultCollection results = searcher.FindAll();
             // No matching crossRef gives null, which then prints as an empty prefix in qualified
             // names.
             if (results.Count == 0) return null;
@@ -268,11 +268,10 @@ namespace Nordetra.Identity.Synchronization
                 if (userPrincipal != null)
                 {
                     DirectoryEntry directoryEntry = (DirectoryEntry)userPrincipal.GetUnderlyingObject();
-                    // A missing jpegPhoto gives null. A multi-valued photo is not a byte[], so it
-                    // becomes null and the MemoryStream constructor throws.
+                    // A missing jpegPhoto gives null. Of several photos, the first is returned.
                     if (directoryEntry.Properties.Contains("jpegPhoto"))
                     {
-                        byte[] buffer = directoryEntry.Properties["jpegPhoto"].Value as byte[];
+                        byte[] buffer = directoryEntry.Properties["jpegPhoto"][0] as byte[];
                         return new MemoryStream(buffer);
                     }
                 }

@@ -276,9 +276,13 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class PrincipalSearchResult<T> : List<T>
+    public class PrincipalSearchResult<T> : List<T>, IDisposable
     {
         internal PrincipalSearchResult(IEnumerable<T> results) : base(results)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }

@@ -63,7 +63,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// One entry of the directory, or the RootDSE of a domain.
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         internal DirectoryEntry(string distinguishedName)
         {
@@ -143,6 +143,10 @@ namespace System.DirectoryServices
             return DistinguishedName.Equals(root.DistinguishedName, StringComparison.OrdinalIgnoreCase)
                 || DistinguishedName.EndsWith("," + root.DistinguishedName, StringComparison.OrdinalIgnoreCase);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
@@ -202,7 +206,7 @@ namespace System.DirectoryServices
     /// Finds the entries below its root that hold every name=value term of an LDAP filter, given
     /// alone or under (&amp;...).
     /// </summary>
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         readonly DirectoryEntry _searchRoot;
 
@@ -223,11 +227,19 @@ namespace System.DirectoryServices
             return new SearchResultCollection(DirectoryData.Entries.Where(e => e.IsBelow(_searchRoot)
                 && terms.All(t => e.Properties[t.Groups[1].Value].Has(t.Groups[2].Value))));
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class SearchResultCollection : List<DirectoryEntry>
+    public class SearchResultCollection : List<DirectoryEntry>, IDisposable
     {
         internal SearchResultCollection(IEnumerable<DirectoryEntry> results) : base(results)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }
