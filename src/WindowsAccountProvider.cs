@@ -177,11 +177,11 @@ namespace Nordetra.Identity.Synchronization
             using (PrincipalContext context = GetContext())
             {
                 // The lookup is by UserName; a user that is not found gives an empty list.
-                using (UserPrincipal bank2008UserPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, user.UserName))
+                using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, user.UserName))
                 {
-                    if (bank2008UserPrincipal != null)
+                    if (userPrincipal != null)
                     {
-                        using PrincipalSearchResult<Principal> groups = bank2008UserPrincipal.GetAuthorizationGroups();
+                        using PrincipalSearchResult<Principal> groups = userPrincipal.GetAuthorizationGroups();
                         foreach (Principal groupPrincipal in groups)
                         {
                             try
@@ -189,7 +189,7 @@ namespace Nordetra.Identity.Synchronization
                                 // The context type check drops groups that come from another
                                 // store, for example machine-local groups seen through a domain
                                 // user.
-                                if (groupPrincipal.ContextType == context.ContextType && IsValidSyncGroup(bank2008UserPrincipal, groupPrincipal))
+                                if (groupPrincipal.ContextType == context.ContextType && IsValidSyncGroup(userPrincipal, groupPrincipal))
                                 {
                                     GroupInfo grp = getGroup((GroupPrincipal)groupPrincipal);
                                     if (!String.IsNullOrEmpty(grp.Name))
@@ -426,26 +426,26 @@ namespace Nordetra.Identity.Synchronization
         /// <summary>
         /// Select which groups are permitted to define Employees
         /// </summary>
-        public Collection<GroupInfo> EmployeeGroups { get { return the_employeeGroups; } }
+        public Collection<GroupInfo> EmployeeGroups { get { return _employeeGroups; } }
 
         /// <summary>
         /// Select which groups define you customers.
         /// Users in this group are herein always considered to be non-employees.
         /// </summary>
-        public Collection<GroupInfo> CustomerGroups { get { return the_customerGroups; } }
+        public Collection<GroupInfo> CustomerGroups { get { return _customerGroups; } }
 
         /// <summary>
         /// Select which groups are permitted to admin your environment
         /// </summary>
-        public Collection<GroupInfo> AdministratorGroups { get { return the_administratorGroups; } }
+        public Collection<GroupInfo> AdministratorGroups { get { return _administratorGroups; } }
 
         /// <summary>
         /// These start empty, and the caller fills them through the properties to mark employee,
         /// customer and administrator groups.
         /// </summary>
-        Collection<GroupInfo> the_employeeGroups = new Collection<GroupInfo>();
-        Collection<GroupInfo> the_customerGroups = new Collection<GroupInfo>();
-        Collection<GroupInfo> the_administratorGroups = new Collection<GroupInfo>();
+        Collection<GroupInfo> _employeeGroups = new Collection<GroupInfo>();
+        Collection<GroupInfo> _customerGroups = new Collection<GroupInfo>();
+        Collection<GroupInfo> _administratorGroups = new Collection<GroupInfo>();
         #endregion
     }
 }
