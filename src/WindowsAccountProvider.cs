@@ -59,8 +59,7 @@ namespace Nordetra.Identity.Synchronization
             String department = null;
             String location = null;
 
-            Object o = principal.GetUnderlyingObject();
-            DirectoryEntry en = o as DirectoryEntry;
+            DirectoryEntry en = principal.GetUnderlyingObject() as DirectoryEntry;
             if (en != null)
             {
                 // Value is null when the attribute is missing, and the as cast also leaves null
@@ -74,7 +73,7 @@ namespace Nordetra.Identity.Synchronization
             //We tend to use the description (really only on window machine users as the email address
             String email = System.Configuration.ConfigurationManager.AppSettings["UseWindowsAccountDescriptionAsEmailAddress"] == "true" ? principal.Description : principal.EmailAddress;
             // The Sid string becomes the Id, which is the key for UserInfo equality.
-            UserInfo userInfo = new UserInfo(
+            return new UserInfo(
                 source: this,
                 id: principal.Sid.ToString(),
                 userName: principal.SamAccountName,
@@ -88,9 +87,6 @@ namespace Nordetra.Identity.Synchronization
                 displayName: principal.DisplayName,
                 department: department, 
                 qualifiedUserName: GetNetBiosName() + "\\" + principal.SamAccountName);
-
-
-            return userInfo;
         }
 
         /// <summary>
@@ -102,12 +98,11 @@ namespace Nordetra.Identity.Synchronization
             if (principal == null)
                 return null;
 
-            GroupInfo groupInfo = new GroupInfo(
+            return new GroupInfo(
                 id: principal.Sid.ToString(),
                 name: principal.SamAccountName,
                 description: principal.Description,
                 qualifiedName: GetNetBiosName() + "\\" + principal.SamAccountName);
-            return groupInfo;
         }
 
         /// <summary>

@@ -153,8 +153,8 @@ namespace Nordetra.Identity.Synchronization
 
             // RootDSE supplies the configuration naming context under which the Partitions
             // container lives.
-            using DirectoryEntry rootDSE = new System.DirectoryServices.DirectoryEntry("LDAP" + "://" + domain.Name + "/RootDSE", username, password);
-            using DirectoryEntry partitions = new System.DirectoryServices.DirectoryEntry("LDAP" + "://" + domain.Name +
+            using DirectoryEntry rootDSE = new System.DirectoryServices.DirectoryEntry("LDAP://" + domain.Name + "/RootDSE", username, password);
+            using DirectoryEntry partitions = new System.DirectoryServices.DirectoryEntry("LDAP://" + domain.Name +
                 "/cn=Partitions," + rootDSE.Properties["configurationNamingContext"].Value, username, password);
 
             using DirectoryEntry dnsDomain = domain.GetDirectoryEntry();
