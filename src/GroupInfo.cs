@@ -75,6 +75,6 @@ namespace Nordetra.Identity.Synchronization
             return Id.GetHashCode();
         }
 
-        #endregion;
+        #endregion
     }
 }

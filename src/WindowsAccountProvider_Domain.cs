@@ -132,7 +132,7 @@ namespace Nordetra.Identity.Synchronization
 
         #endregion
 
-        #region ProviderAccountProvider Overrides
+        #region WindowsAccountProvider Overrides
 
         protected override bool IsValidSyncGroup(Principal userPrincipal, Principal groupPrincipal)
         {
